@@ -88,7 +88,7 @@ namespace SolvoNia
 				if (e is OperationCanceledException && ct.IsCancellationRequested) throw;
 				string cache = Path.Combine(dir, "bundle.json");
 				if (!File.Exists(cache)) throw;
-				var saved = Data.Load<System.Collections.Generic.Dictionary<string, string>>(cache);
+				var saved = Data.Load<System.Collections.Generic.Dictionary<string, string>>(cache, null);
 				byte[] b = Convert.FromBase64String(saved["catalog"]);
 				// The cached bundle is checked again against the keys configured now, so removing
 				// a key also rejects copies it signed earlier.
