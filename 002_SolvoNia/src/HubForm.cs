@@ -119,7 +119,7 @@ namespace SolvoNia {
       // asserts this.
       var gridHost=new Panel{Dock=DockStyle.Fill,Padding=new Padding(20,0,20,0)}; grid.Dock=DockStyle.Fill; grid.ScrollBars=ScrollBars.None; grid.BackgroundColor=Bg; grid.BorderStyle=BorderStyle.None; grid.EnableHeadersVisualStyles=false; grid.AllowUserToAddRows=false; grid.AllowUserToDeleteRows=false; grid.AllowUserToResizeRows=false; grid.ReadOnly=true; grid.RowHeadersVisible=false; grid.MultiSelect=false; grid.SelectionMode=DataGridViewSelectionMode.FullRowSelect; grid.AutoGenerateColumns=false; grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill; grid.ColumnHeadersHeight=30; grid.ColumnHeadersHeightSizeMode=DataGridViewColumnHeadersHeightSizeMode.DisableResizing; grid.RowTemplate.Height=36;
       grid.GridColor=Color.FromArgb(77,77,73);
-      grid.DefaultCellStyle=new DataGridViewCellStyle{BackColor=PanelColor,ForeColor=Color.White,SelectionBackColor=Color.FromArgb(65,65,61),SelectionForeColor=Color.White,Padding=new Padding(8,0,8,0)};
+      grid.DefaultCellStyle=new DataGridViewCellStyle{BackColor=PanelColor,ForeColor=Color.White,SelectionBackColor=Color.FromArgb(65,65,61),SelectionForeColor=Color.White,Padding=new Padding(8,0,8,0),Font=Font};
       grid.ColumnHeadersDefaultCellStyle=new DataGridViewCellStyle{BackColor=Color.FromArgb(36,36,34),ForeColor=Muted,Font=new Font(fonts.Families[0],9)};
       grid.Columns.Add(new DataGridViewTextBoxColumn{Name="name",HeaderText="Anwendung",FillWeight=38,MinimumWidth=170});
       grid.Columns.Add(new DataGridViewTextBoxColumn{Name="version",HeaderText="Version",FillWeight=15,MinimumWidth=75});
@@ -508,7 +508,7 @@ namespace SolvoNia {
       grid.CurrentCell=grid.Rows[legacyIndex].Cells["name"];
       ToggleLegacy(chosenApp);
       if(!ReferenceEquals(visibleRows[grid.CurrentRow.Index],chosenApp))throw new IOException("Auswahl einer ausgeblendeten Zeile fällt nicht auf die Anwendung zurück.");
-      var live=new Release{variant="Standard",artifact=artifact,version="5.4.0",enabled=true,status="available",channel="stable",platform="windows",architecture="any"},ledtek=new Release{variant="LEDTEK",artifact=artifact,version="1.0.0",enabled=true,status="available",channel="stable",platform="windows",architecture="any"};
+      Release live=new Release{variant="Standard",artifact=artifact,version="5.4.0",enabled=true,status="available",channel="stable",platform="windows",architecture="any"},ledtek=new Release{variant="LEDTEK",artifact=artifact,version="1.0.0",enabled=true,status="available",channel="stable",platform="windows",architecture="any"};
       var variant=new AppEntry{id="nova-ui",name="NovaLCT",enabled=true,defaultVariant="Standard",recommendedVersion="5.4.0",recommendedVersions=new Dictionary<string,string>{{"Standard","5.4.0"},{"LEDTEK","1.0.0"}},releases=new List<Release>{live,ledtek}};
       rows.Clear();rows.Add(new AppRow{App=variant});RefreshRows();ToggleLegacy(rows[0]);
       // Three rows: the parent plus its two variants, with no legacy rows.

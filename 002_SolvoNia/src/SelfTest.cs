@@ -119,7 +119,7 @@ string cached = feed.DownloadArtifact(file.artifact, new Progress<DownloadStatus
 // Setting Cached makes the feed act offline, so the next call must return the stored copy.
 Assert(Feed.Matches(cached, file.artifact), "configuration download hash verified"); feed.Current.Cached = true;
 Assert(feed.DownloadArtifact(file.artifact, new Progress<DownloadStatus>(), CancellationToken.None, true).GetAwaiter().GetResult() == cached, "cached config available offline");
-Assert(ConfigStorage.ResolveDirectory("%DOCUMENTS%\\Shure\\Exclusions").EndsWith("Shure\\Exclusions"), "Documents resolves without hardcoded user");
+Assert(ConfigStorage.ResolveDirectory("%DOCUMENTS%\\Shure\\Exclusions").EndsWith(Path.Combine("Shure","Exclusions")), "Documents resolves without hardcoded user");
 // ".." segments may not climb above the folder the token resolves to.
 Reject(() => ConfigStorage.ResolveDirectory("%APPDATA%\\..\\..\\..\\Windows"), "target cannot escape token root");
 Assert(ConfigStorage.ApplyAt(file, source, target, false), "configuration copied");
