@@ -223,6 +223,40 @@ try { Assert(count==2 && Marshal.PtrToStringUni(Marshal.ReadIntPtr(pointer,IntPt
 finally { LocalFree(pointer); }
 }
 }
+static void TestRegistryDetection() {
+// A name unique to the run keeps this entry apart from real uninstall entries and from other runs.
+string name="SolvoNia Test "+Guid.NewGuid().ToString("N"), key="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\"+name;
+using (Microsoft.Win32.RegistryKey entry=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key)) { entry.SetValue("DisplayName",name); entry.SetValue("DisplayVersion","2.1.0.7"); entry.SetValue("DisplayIcon","\"C:\\Apps\\Test App\\App.exe\",0"); entry.SetValue("UninstallString","\"C:\\Apps\\Test App\\unins000.exe\" /SILENT"); }
+try {
+Release release=new Release{detection=new Detection{type="registry",displayName=name.ToUpperInvariant()}}; AppEntry app=new AppEntry{releases=new List<Release>{release}};
+Installed found=Detector.Find(app,release);
+Assert(found!=null && found.Version=="2.1.0+build.7" && found.Executable=="C:\\Apps\\Test App\\App.exe" && found.UninstallExecutable=="C:\\Apps\\Test App\\unins000.exe" && found.UninstallArguments.Length==1 && found.UninstallArguments[0]=="/SILENT","uninstall entry detected by display name");
+release.detection.versionMap=new Dictionary<string,string>{{"2.1.0.7","2.1.0"}};
+Assert(Detector.Find(app,release).Version=="2.1.0","uninstall entry version mapped");
+Assert(Detector.Find(app,new Release{detection=new Detection{type="registry",displayName=name+" Other"}})==null,"unmatched display name not installed");
+} finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(key,false); }
+}
+static LoadedCatalog LoadCatalog(Settings settings) { return new Feed(settings,new UserState()).Load(CancellationToken.None).GetAwaiter().GetResult(); }
+static void TestCatalogLoad(string dir) {
+Assert(!LoadCatalog(new Settings()).Remote,"embedded catalog loads and validates");
+string local=Path.Combine(dir,"catalog.json");
+File.WriteAllText(local,"{\"schemaVersion\":2,\"apps\":[{\"id\":\"local-app\",\"name\":\"Local App\",\"releases\":[]}]}");
+LoadedCatalog loaded=LoadCatalog(new Settings{catalogUrl=local});
+Assert(!loaded.Remote && loaded.Catalog.apps[0].id=="local-app","local catalog file loads");
+File.WriteAllText(local,"{\"schemaVersion\":2,\"apps\":[{\"id\":\"Local App\",\"name\":\"Local App\",\"releases\":[]}]}");
+Reject(()=>LoadCatalog(new Settings{catalogUrl=local}),"local catalog breaking a rule refused");
+// A port that was free a moment ago: the download fails and the last verified copy is used.
+System.Net.Sockets.TcpListener listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0); listener.Start(); int port=((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+string url="https://127.0.0.1:"+port+"/catalog.json", cache=Path.Combine(Data.Home,"catalog-cache",Data.Hash(Encoding.UTF8.GetBytes(url)));
+byte[] bytes=Encoding.UTF8.GetBytes("{\"schemaVersion\":2,\"apps\":[{\"id\":\"cached-app\",\"name\":\"Cached App\",\"releases\":[]}]}");
+using (RSACryptoServiceProvider signer=new RSACryptoServiceProvider(2048)) using (RSACryptoServiceProvider other=new RSACryptoServiceProvider(2048)) try {
+signer.PersistKeyInCsp=false; other.PersistKeyInCsp=false;
+Data.Save(Path.Combine(cache,"bundle.json"),new Dictionary<string,string>{{"catalog",Convert.ToBase64String(bytes)},{"signature",Convert.ToBase64String(signer.SignData(bytes,CryptoConfig.MapNameToOID("SHA256")))},{"retrieved",DateTime.UtcNow.ToString("o")}});
+LoadedCatalog offline=LoadCatalog(new Settings{catalogUrl=url,catalogSignatureUrl=url+".sig",trustedCatalogKeys=new[]{signer.ToXmlString(false)}});
+Assert(offline.Cached && offline.Catalog.apps[0].id=="cached-app","verified cached catalog used offline");
+Reject(()=>LoadCatalog(new Settings{catalogUrl=url,catalogSignatureUrl=url+".sig",trustedCatalogKeys=new[]{other.ToXmlString(false)}}),"cached catalog of an untrusted key refused");
+} finally { Directory.Delete(cache,true); }
+}
 /// <summary>
 /// The counter rises before the check, so a failure report counts the failing assertion as well.
 /// </summary>
@@ -302,6 +336,8 @@ TestVariants(dir);
 TestAppActions();
 TestLegacy();
 TestArguments();
+TestRegistryDetection();
+TestCatalogLoad(dir);
 Data.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"test-results.json"),new{passed=true,assertions});
 return 0;
 } catch(Exception error){ Data.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"test-results.json"),new{passed=false,assertions,error=error.ToString()}); return 1; }
