@@ -22,6 +22,7 @@ namespace SolvoNia
             var d = release.detection; string marker;
             if (!VariantDetection.Matches(d, out marker)) { return null; }
             bool markerVersion = d.versionSource == "copyrightVersion" || d.markerVersionSource == "copyrightVersion";
+            Func<string, string> version = raw => markerVersion ? VariantDetection.Version(marker, d.markerVersionPattern) : ResolveVersion(app, d, raw);
             if (d.type == "hub")
             {
                 var exe = Assembly.GetExecutingAssembly().Location;
@@ -31,7 +32,7 @@ namespace SolvoNia
             {
                 var file = Environment.ExpandEnvironmentVariables(d.path ?? "");
                 if (!File.Exists(file)) { return null; }
-                return new Installed { Version = markerVersion ? VariantDetection.Version(marker, d.markerVersionPattern) : ResolveVersion(app, d, FileVersionInfo.GetVersionInfo(file).FileVersion), Executable = file, Path = Path.GetDirectoryName(file) };
+                return new Installed { Version = version(FileVersionInfo.GetVersionInfo(file).FileVersion), Executable = file, Path = Path.GetDirectoryName(file) };
             }
             if (d.type != "registry") { return null; }
             // Machine-wide entries in both registry views first, then the user's own.
@@ -45,7 +46,7 @@ namespace SolvoNia
                     {
                         if (entry == null || (string.IsNullOrWhiteSpace(d.registryKey) && !string.Equals(entry.GetValue("DisplayName") as string, d.displayName, StringComparison.OrdinalIgnoreCase))) { continue; }
                         var command = SplitCommand(entry.GetValue("UninstallString") as string);
-                        return new Installed { Version = markerVersion ? VariantDetection.Version(marker, d.markerVersionPattern) : ResolveVersion(app, d, entry.GetValue("DisplayVersion") as string), Path = entry.GetValue("InstallLocation") as string, Executable = IconExecutable(entry.GetValue("DisplayIcon") as string), UninstallExecutable = command.FirstOrDefault(), UninstallArguments = command.Skip(1).ToArray() };
+                        return new Installed { Version = version(entry.GetValue("DisplayVersion") as string), Path = entry.GetValue("InstallLocation") as string, Executable = IconExecutable(entry.GetValue("DisplayIcon") as string), UninstallExecutable = command.FirstOrDefault(), UninstallArguments = command.Skip(1).ToArray() };
                     }
             }
             return null;
