@@ -284,22 +284,23 @@ public static class Program {
             if (!process.WaitForExit(60000)) throw new IOException("Hub wurde nicht beendet.");
         }
         string temp = target + ".update", backup = target + ".previous";
+        bool replaced = false;
         try {
             // The hash is checked again after the hub has exited, because the source file could
             // change during the wait of up to 60 s.
             if (!string.Equals(Data.FileHash(job.source), job.sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Updatepaket wurde verändert.");
             // File.Replace keeps the running version as ".previous", which the catch block
             // restores and RemoveInstalled later deletes.
-            File.Copy(job.source, temp, true); File.Replace(temp, target, backup);
+            File.Copy(job.source, temp, true); File.Replace(temp, target, backup); replaced = true;
             if (Versions.NormalizeInstalled(FileVersionInfo.GetVersionInfo(target).FileVersion) != job.version) throw new InvalidDataException("Installierte Hub-Version falsch.");
             Process.Start(new ProcessStartInfo(target) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(target) });
             Data.Log("Hub aktualisiert auf " + job.version);
             return 0;
         } catch {
-            // On any failure after the hub exited, the backup is copied back and a restart is
-            // tried, so the user is not left without a hub. The original exception is still
-            // rethrown.
-            if (File.Exists(backup)) { File.Copy(backup, target, true); try { Process.Start(target); } catch { } }
+            // When a backup exists, a restart is tried, so the user is not left without a hub. The
+            // backup is copied back only after the replacement, so a ".previous" left by an earlier
+            // update never overwrites a hub that was not replaced. The exception is still rethrown.
+            if (File.Exists(backup)) { if (replaced) File.Copy(backup, target, true); try { Process.Start(target); } catch { } }
             throw;
         } finally { if (File.Exists(temp)) File.Delete(temp); }
     }
