@@ -23,7 +23,7 @@ namespace SolvoNia
 			System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 			var c = new HttpClient();
 			c.Timeout = TimeSpan.FromSeconds(30);
-			c.DefaultRequestHeaders.UserAgent.ParseAdd("SolvoNia/0.1.17");
+			c.DefaultRequestHeaders.UserAgent.ParseAdd("SolvoNia/" + Program.Version);
 			return c;
 		}
 		public Feed(Settings bootstrap, UserState user) { Bootstrap = bootstrap; User = user; }

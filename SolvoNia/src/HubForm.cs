@@ -142,9 +142,8 @@ namespace SolvoNia {
       root.Controls.Add(gridHost,0,4); message.Dock=DockStyle.Fill; message.ForeColor=Muted; message.Padding=new Padding(20,4,20,0); message.AutoEllipsis=true; root.Controls.Add(message,0,6);
       var footer = new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3,Padding=new Padding(20,3,20,5)}; footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
       // With no newer hub release, or while busy, this only reloads; otherwise it starts the
-      // self-update. The version literal here must match the one in Reload, UpdateHubNotice and
-      // InstallHubUpdate.
-      self.Text = "Hub 0.1.17"; self.AutoSize = true; self.FlatStyle = FlatStyle.Flat; self.Click += async (s,e) => { if(hubRelease==null||Versions.Compare(hubRelease.version,"0.1.17")<=0||busy) await Reload(); else await InstallHubUpdate(); }; footer.Controls.Add(self,2,0); root.Controls.Add(footer,0,7);
+      // self-update.
+      self.Text = "Hub " + Program.Version; self.AutoSize = true; self.FlatStyle = FlatStyle.Flat; self.Click += async (s,e) => { if(hubRelease==null||Versions.Compare(hubRelease.version,Program.Version)<=0||busy) await Reload(); else await InstallHubUpdate(); }; footer.Controls.Add(self,2,0); root.Controls.Add(footer,0,7);
     }
     private async Task Reload() {
       // Everything is cleared before loading, so a failed load leaves an empty list. Clearing the
@@ -160,7 +159,7 @@ namespace SolvoNia {
         // A cached catalog means offline. An empty Source shows a neutral "ready" text, and
         // otherwise the retrieval time is shown.
         RefreshRows(); message.Text=loaded.Cached?"Offline · Nur bereits heruntergeladene Installer verfügbar.":string.IsNullOrWhiteSpace(feed.Source)?"Bereit.":"Katalog geprüft · "+loaded.Retrieved.ToString("HH:mm");
-        self.Text="Hub 0.1.17"; UpdateHubNotice();
+        self.Text="Hub "+Program.Version; UpdateHubNotice();
       } catch(Exception e) { Error(e); } finally { SetBusy(false); }
     }
     private void RefreshRows() {
@@ -272,7 +271,7 @@ namespace SolvoNia {
     /// least 50. The button stays disabled while busy.
     /// </summary>
     private void UpdateHubNotice() {
-      bool available=hub!=null&&hub.enabled&&hubRelease!=null&&Versions.Valid(hubRelease.version)&&Versions.Compare(hubRelease.version,"0.1.17")>0;
+      bool available=hub!=null&&hub.enabled&&hubRelease!=null&&Versions.Valid(hubRelease.version)&&Versions.Compare(hubRelease.version,Program.Version)>0;
       updateNotice.Visible=available;
       mainLayout.RowStyles[1]=new RowStyle(SizeType.Absolute,available?54:0);
       updateText.Text=available?"TelbeLio Hub "+hubRelease.version+" ist verfügbar":"";
@@ -283,7 +282,7 @@ namespace SolvoNia {
       // The placeholder row reports the running version as installed, so Execute sees neither a
       // downgrade nor an unknown version. It is not in `visibleRows`, so UpdateRow reports through
       // the message line.
-      var row=new AppRow{App=hub,Release=hubRelease,Installed=new Installed{Version="0.1.17"}};
+      var row=new AppRow{App=hub,Release=hubRelease,Installed=new Installed{Version=Program.Version}};
       await Execute(row,hubRelease,false);
     }
     private void SetBusy(bool value) { busy=value; refresh.Enabled=self.Enabled=updateNow.Enabled=!value; cancel.Visible=value; summary.Text=rows.Count(r=>r.CanRun&&r.Installed!=null&&Versions.Valid(r.Installed.Version))+" Update(s) verfügbar"; }
@@ -525,7 +524,7 @@ namespace SolvoNia {
       SetBusy(true);if(updateNow.Enabled)throw new IOException("Hub-Update während laufender Aktion verfügbar.");SetBusy(false);
       using(var bitmap=new Bitmap(Width,Height)){DrawToBitmap(bitmap,new Rectangle(0,0,Width,Height));bitmap.Save(screenshot+"-update.png");}
       // A release equal to the running version must hide the notice.
-      hubRelease.version="0.1.17";UpdateHubNotice();
+      hubRelease.version=Program.Version;UpdateHubNotice();
       if(updateNotice.Visible||mainLayout.RowStyles[1].Height!=0)throw new IOException("Hub-Updatehinweis trotz aktueller Version sichtbar.");
       Data.Save(screenshot + ".json", new{passed=true,inlineLegacy=true,nativeScrollbars=false,darkScrollbar=scroll.Visible});
     }
