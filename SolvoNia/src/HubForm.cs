@@ -94,10 +94,10 @@ namespace SolvoNia {
       // footer.
       foreach(var rowHeight in new[]{56,-1,49,35,0,0,36,43,0}) root.RowStyles.Add(rowHeight==0?new RowStyle(SizeType.AutoSize):new RowStyle(SizeType.Absolute,Math.Max(0,rowHeight))); root.RowStyles[4]=new RowStyle(SizeType.Percent,100);
       var header = new Panel{Dock=DockStyle.Fill,BackColor=HeaderColor,Padding=new Padding(20,10,20,10)};
-      var a=new Label{Text="AUDIO",Font=new Font(fonts.Families[0],16,FontStyle.Bold),AutoSize=true,Location=new Point(20,14)};
-      var n=new Label{Text="BEAST",ForeColor=Lime,Font=a.Font,AutoSize=true,Location=new Point(95,14)};
-      var h=new Label{Text="HUB",ForeColor=Muted,Font=new Font(fonts.Families[0],11),AutoSize=true,Location=new Point(185,19)};
-      header.Controls.AddRange(new Control[]{a,n,h}); root.Controls.Add(header,0,0);
+      var audio=new Label{Text="AUDIO",Font=new Font(fonts.Families[0],16,FontStyle.Bold),AutoSize=true,Location=new Point(20,14)};
+      var beast=new Label{Text="BEAST",ForeColor=Lime,Font=audio.Font,AutoSize=true,Location=new Point(95,14)};
+      var hubLabel=new Label{Text="HUB",ForeColor=Muted,Font=new Font(fonts.Families[0],11),AutoSize=true,Location=new Point(185,19)};
+      header.Controls.AddRange(new Control[]{audio,beast,hubLabel}); root.Controls.Add(header,0,0);
       updateNotice.Dock=DockStyle.Fill; updateNotice.Margin=Padding.Empty; updateNotice.Padding=new Padding(20,6,20,6); updateNotice.BackColor=Color.FromArgb(65,76,37);
       updateNotice.ColumnCount=2; updateNotice.RowCount=1;
       updateNotice.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); updateNotice.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));

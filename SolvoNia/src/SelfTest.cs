@@ -198,16 +198,16 @@ Assert(!AppActions.Eligible("Deinstallieren", release, null, false), "uninstall 
 Assert(!AppActions.CanOpen(new Installed { Executable = "C:\\missing-hub-test.exe" }), "open excludes missing binary");
 }
 static void TestLegacy() {
-Func<string,Release> element=(version)=>new Release{version=version,enabled=true,status="available",channel="stable",platform="windows",architecture="any"};
+Func<string,Release> release=(version)=>new Release{version=version,enabled=true,status="available",channel="stable",platform="windows",architecture="any"};
 // 1.10.0 must sort above 1.9.0 numerically, and 3.0.0 is newer than the recommended 2.0.0 and is
 // left out.
-AppEntry app=new AppEntry{id="legacy-test",enabled=true,recommendedVersion="2.0.0",releases=new List<Release>{element("2.0.0"),element("1.9.0"),element("1.10.0"),element("3.0.0")}};
-Release withdrawn=element("1.8.0"); withdrawn.status="withdrawn"; app.releases.Add(withdrawn);
-Release beta=element("1.7.0"); beta.channel="beta"; app.releases.Add(beta);
+AppEntry app=new AppEntry{id="legacy-test",enabled=true,recommendedVersion="2.0.0",releases=new List<Release>{release("2.0.0"),release("1.9.0"),release("1.10.0"),release("3.0.0")}};
+Release withdrawn=release("1.8.0"); withdrawn.status="withdrawn"; app.releases.Add(withdrawn);
+Release beta=release("1.7.0"); beta.channel="beta"; app.releases.Add(beta);
 var legacy=Policy.Legacy(app,null); Assert(legacy.Count==2,"legacy excludes current, newer, beta and withdrawn releases");
 Assert(legacy[0].version=="1.10.0" && legacy[1].version=="1.9.0","legacy numeric ordering");
 // A second 1.10.0 entry must collapse into the first.
-app.releases.Add(element("1.10.0")); Assert(Policy.Legacy(app,null).Count==2,"legacy versions are unique");
+app.releases.Add(release("1.10.0")); Assert(Policy.Legacy(app,null).Count==2,"legacy versions are unique");
 app.enabled=false; Assert(Policy.Legacy(app,null).Count==0,"disabled apps have no installable legacy releases");
 }
 static void TestArguments() {
